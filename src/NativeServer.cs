@@ -1024,7 +1024,10 @@ namespace Lightrans
                 u.EnableBroadcast = true;
                 u.Client.ReceiveTimeout = 250;
                 byte[] qb = Encoding.UTF8.GetBytes("LTWHO");
-                u.Send(qb, qb.Length, new IPEndPoint(IPAddress.Broadcast, port));
+                // LIGHTRANS_BROADCAST 可替换广播地址；未设置或不是地址时仍用 255.255.255.255
+                IPAddress target;
+                if (!IPAddress.TryParse(Environment.GetEnvironmentVariable("LIGHTRANS_BROADCAST"), out target)) target = IPAddress.Broadcast;
+                u.Send(qb, qb.Length, new IPEndPoint(target, port));
                 long end = Now() + 2500;   // 监听 2.5s，收集全部应答
                 List<string> mine = LanIPs();
                 while (Now() < end)
@@ -1042,8 +1045,8 @@ namespace Lightrans
                         if (cport == port)
                         {
                             object ipo;
-                            if (o.TryGetValue("ips", out ipo) && ipo is object[])
-                                foreach (object x in (object[])ipo)
+                            if (o.TryGetValue("ips", out ipo) && ipo is System.Collections.IList)
+                                foreach (object x in (System.Collections.IList)ipo)
                                     if (mine.Contains(Convert.ToString(x))) { self = true; break; }
                         }
                         if (self) continue;
