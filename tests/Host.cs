@@ -13,6 +13,7 @@ namespace Lightrans.Tests
     internal sealed class Host : IDisposable
     {
         static int nextPort = 18700;
+        static readonly object prepareGate = new object();
         public readonly int Port;
         public readonly string BlockFile;
         readonly NativeServer server;
@@ -21,7 +22,7 @@ namespace Lightrans.Tests
 
         public Host(string blockFile)
         {
-            Assert.Null(Runtime.Prepare());
+            Prepare();
             Port = Interlocked.Increment(ref nextPort);
             BlockFile = blockFile;
             server = new NativeServer(Port, "2.6.3", blockFile, WebAssets.Get);
@@ -29,6 +30,12 @@ namespace Lightrans.Tests
         }
 
         public void Dispose() { server.Stop(); }
+
+        /// <summary>Runtime.Prepare, which the program calls once from Main: tests on several threads take turns.</summary>
+        public static void Prepare()
+        {
+            lock (prepareGate) Assert.Null(Runtime.Prepare());
+        }
 
         public static Dictionary<string, object> Parse(string json)
         {

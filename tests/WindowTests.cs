@@ -24,8 +24,8 @@ namespace Lightrans.Tests
         public void Start_ExtractsTheRuntimeOnceAndOpensTheWindow()
         {
             Ui.EnableHighDpi();
-            Assert.Null(Runtime.Prepare());
-            Assert.Null(Runtime.Prepare());
+            Host.Prepare();
+            Host.Prepare();
             string loader = Path.Combine(RuntimeDir, "WebView2Loader.dll");
             foreach (string name in new[] { "Microsoft.Web.WebView2.Core.dll", "Microsoft.Web.WebView2.WinForms.dll", "WebView2Loader.dll" })
                 Assert.True(new FileInfo(Path.Combine(RuntimeDir, name)).Length > 0, name);
@@ -65,7 +65,7 @@ namespace Lightrans.Tests
         [Fact]
         public void Window_ReusesARunningServerAndLeavesItRunning()
         {
-            Assert.Null(Runtime.Prepare());
+            Host.Prepare();
             NativeServer server = new NativeServer(8688, "2.6.3", null, WebAssets.Get);
             server.Start();
             try
@@ -103,7 +103,7 @@ namespace Lightrans.Tests
         /// <summary>Shows a new window and waits for its WebView2 card.</summary>
         static Form Open()
         {
-            Assert.Null(Runtime.Prepare());
+            Host.Prepare();
             Form form = new MainForm();
             form.Show();
             Pump(() => Texts(form).Contains("用浏览器打开"));
