@@ -677,6 +677,7 @@ namespace Lightrans
             }
             if (path == "/api/blocks/remove" && r.Method == "POST")
             {
+                if (!r.Local) { SendJson(ns, 403, new Dictionary<string, object> { { "ok", false }, { "error", "not local" } }); return; }
                 Dictionary<string, object> o = ParseJson(BodyText(r));
                 lock (sync)
                 {
@@ -768,6 +769,8 @@ namespace Lightrans
                 string from = Str(o, "from");
                 lock (sync)
                 {
+                    if (!devices.ContainsKey(from))
+                    { SendJson(ns, 403, new Dictionary<string, object> { { "ok", false }, { "error", "not seated" } }); return; }
                     Touch(from);
                     long ts = Now();
                     List<long> hits;
@@ -780,7 +783,7 @@ namespace Lightrans
                     Device dest;
                     if (!devices.TryGetValue(Str(o, "to"), out dest))
                     { SendJson(ns, 404, new Dictionary<string, object> { { "ok", false }, { "error", "peer offline" } }); return; }
-                    // from / data 缺失即发 null
+                    // data 缺失即发 null（from 必为在席 id）
                     string frame = "event: signal\ndata: " + Json().Serialize(new Dictionary<string, object>
                     { { "from", o.ContainsKey("from") ? o["from"] : null }, { "data", o.ContainsKey("data") ? o["data"] : null } }) + "\n\n";
                     bool delivered = false;
@@ -796,6 +799,7 @@ namespace Lightrans
             }
             if (path == "/api/hotspot/open" && r.Method == "POST")
             {
+                if (!r.Local) { SendJson(ns, 403, new Dictionary<string, object> { { "ok", false }, { "error", "not local" } }); return; }
                 Dictionary<string, object> resp = OpenHotspot();
                 resp["ips"] = LanIPs();
                 resp["port"] = port;
@@ -864,7 +868,7 @@ namespace Lightrans
                     {
                         Device de;
                         if (!devices.TryGetValue(id, out de)) break;
-                        if (de.Sse == null || de.Sse.Closed) break;
+                        if (de.Sse != sse || sse.Closed) break;
                         if (!de.Sse.Send(": ping\n\n")) break;
                     }
                 }

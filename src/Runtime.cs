@@ -79,15 +79,21 @@ namespace Lightrans
                 if (s == null)
                     throw new Exception("缺少内置资源：" + resource);
                 // Decompressing into a .tmp file and then moving it keeps a partly written file
-                // from ever carrying the final name that the length check would accept.
-                string temp = target + ".tmp";
+                // from ever carrying the final name that the length check would accept. The name is
+                // unique, so a second instance starting at the same time writes its own file.
+                string temp = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
                 using (GZipStream gz = new GZipStream(s, CompressionMode.Decompress))
                 using (FileStream fs = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
                     gz.CopyTo(fs);
                 // File.Move throws if the target exists, so a leftover empty file is deleted
-                // first.
+                // first; a complete copy that another instance moved in meanwhile is kept.
                 try { File.Delete(target); } catch { }
-                File.Move(temp, target);
+                try { File.Move(temp, target); }
+                catch
+                {
+                    try { File.Delete(temp); } catch { }
+                    if (!File.Exists(target) || new FileInfo(target).Length == 0) throw;
+                }
             }
         }
     }

@@ -54,7 +54,7 @@ namespace Lightrans
             }
 
             int dpi = 96;
-            try { dpi = (int)GetDpiForSystem(); } catch { }
+            try { dpi = (int)GetDpiForSystem(); } catch { dpi = 0; }
             if (dpi <= 0)
             {
                 // Legacy fallback for runtimes without GetDpiForSystem.

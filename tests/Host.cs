@@ -45,8 +45,19 @@ namespace Lightrans.Tests
         /// <summary>One raw HTTP request on 127.0.0.1, so that any method and path can be sent as is.</summary>
         public static Reply Call(int port, string method, string path, object body)
         {
+            return Call("127.0.0.1", port, method, path, body);
+        }
+
+        /// <summary>The same request to an address of this machine's LAN, where the server sees a caller that is not local.</summary>
+        public Reply PostFromLan(string path, object body)
+        {
+            return Call(NativeServer.LanIPs()[0], Port, "POST", path, body);
+        }
+
+        static Reply Call(string address, int port, string method, string path, object body)
+        {
             byte[] data = Encoding.UTF8.GetBytes(body == null ? "" : new JavaScriptSerializer().Serialize(body));
-            using (TcpClient c = new TcpClient("127.0.0.1", port))
+            using (TcpClient c = new TcpClient(address, port))
             {
                 NetworkStream ns = c.GetStream();
                 byte[] head = Encoding.ASCII.GetBytes(method + " " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + data.Length + "\r\nConnection: close\r\n\r\n");

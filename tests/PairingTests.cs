@@ -106,6 +106,8 @@ namespace Lightrans.Tests
             using (Host h = new Host(file))
             {
                 Assert.Equal(new object[] { "c1" }, h.Call("GET", "/api/blocks", null).Json["blocks"]);
+                // Only the host machine lifts a ban, not a device on the LAN.
+                Assert.Equal(403, h.PostFromLan("/api/blocks/remove", new { id = "c1" }).Code);
                 Assert.Equal(true, h.Post("/api/blocks/remove", new { id = "c1" }).Json["removed"]);
                 Assert.Equal(false, h.Post("/api/blocks/remove", new { id = "zz" }).Json["removed"]);
                 Assert.Equal(200, h.Pair("c1").Code);

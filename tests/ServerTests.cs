@@ -54,10 +54,11 @@ namespace Lightrans.Tests
         }
 
         [Fact]
-        public void Hotspot_OffWindows_GivesItsHintAndTheAddresses()
+        public void Hotspot_OffWindows_GivesTheHostItsHintAndTheAddresses()
         {
             using (Host h = new Host())
             {
+                Assert.Equal(403, h.PostFromLan("/api/hotspot/open", null).Code);
                 Dictionary<string, object> r = h.Post("/api/hotspot/open", null).Json;
                 Assert.Equal(false, r["ok"]);
                 Assert.Equal("请在系统设置中手动开启热点", r["hint"]);

@@ -35,6 +35,8 @@ namespace Lightrans.Tests
                 h.Pair("b1");
                 using (Events eb = h.Listen("b1"))
                 {
+                    // A sender without a seat is refused, so the first signal to arrive is a1's.
+                    Assert.Equal(403, h.Post("/api/signal", new { from = "zz", to = "b1", data = 0 }).Code);
                     Assert.Equal(200, h.Post("/api/signal", new { from = "a1", to = "b1", data = new { text = "你好" } }).Code);
                     Dictionary<string, object> signal = eb.Next("signal");
                     Assert.Equal("a1", signal["from"]);
