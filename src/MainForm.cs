@@ -14,7 +14,7 @@ namespace Lightrans
     /// </summary>
     internal class MainForm : Form
     {
-        const int Port = 8688;
+        const int Port = NativeServer.DefaultPort;
         /// <summary>
         /// These URLs must use the same port as Port.
         /// </summary>
@@ -94,7 +94,7 @@ namespace Lightrans
             try
             {
                 string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lightrans", "blocklist.json");
-                server = new NativeServer(Port, "2.6.3", path, WebAssets.Get);
+                server = new NativeServer(Port, LanServerVersion.Value, path, WebAssets.Get);
                 server.Start();
                 return true;
             }

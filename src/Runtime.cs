@@ -26,7 +26,7 @@ namespace Lightrans
             {
                 // The folder name carries the version string, so a different version extracts into
                 // a fresh folder.
-                string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lightrans", "runtime", "2.6.3");
+                string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lightrans", "runtime", LanServerVersion.Value);
                 Directory.CreateDirectory(root);
                 Extract("Lightrans.rt.Core.dll.gz", Path.Combine(root, "Microsoft.Web.WebView2.Core.dll"));
                 Extract("Lightrans.rt.WinForms.dll.gz", Path.Combine(root, "Microsoft.Web.WebView2.WinForms.dll"));
