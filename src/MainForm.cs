@@ -37,14 +37,14 @@ namespace Lightrans
             Rectangle wa = Screen.PrimaryScreen.WorkingArea;
             // Example: a work area 1400 px high at scale 1.25 gives 1120 logical, minus 100 =
             // 1020, within 640..1120, so the window is 1275 px high and 956 px wide (3:4).
-            int height = Math.Min(1120, Math.Max(640, (int)Math.Round((double)(wa.Height / sf)) - 100));
-            int y = (int)Math.Round(height * sf);
-            int x = (int)Math.Round(y * 3.0 / 4.0);
-            Width = x;
-            Height = y;
+            int logicalHeight = Math.Min(1120, Math.Max(640, (int)Math.Round(wa.Height / sf) - 100));
+            int height = (int)Math.Round(logicalHeight * sf);
+            int width = (int)Math.Round(height * 3.0 / 4.0);
+            Width = width;
+            Height = height;
             MinimumSize = new Size(
                 (int)Math.Round(480 * (double)sf),
-                (int)Math.Round((double)(640f * sf)));
+                (int)Math.Round(640f * sf));
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.FromArgb(242, 242, 243);
 
