@@ -15,12 +15,12 @@ namespace Lightrans
             // Ship the embedded WebView2 runtime inside the executable and seed its
             // environment before any WebView2 type can be resolved. This keeps the release
             // a single self-contained file with no DLLs placed next to the executable.
-            string prepared = Runtime.Prepare();
+            string error = Runtime.Prepare();
             // Prepare returns null on success and the exception message on failure, so the form is
             // never created when the runtime could not be extracted.
-            if (prepared != null)
+            if (error != null)
             {
-                MessageBox.Show("Lightrans 启动失败：无法释放内置运行库。\r\n\r\n" + prepared + "\r\n\r\n请确认当前用户对 %LOCALAPPDATA% 有写入权限后重试。", "Lightrans", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Lightrans 启动失败：无法释放内置运行库。\r\n\r\n" + error + "\r\n\r\n请确认当前用户对 %LOCALAPPDATA% 有写入权限后重试。", "Lightrans", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             Application.Run(CreateForm());
