@@ -18,8 +18,7 @@ namespace Lightrans
         {
             map.Clear();
             Assembly asm = Assembly.GetExecutingAssembly();
-            string[] names = asm.GetManifestResourceNames();
-            foreach (string name in names)
+            foreach (string name in asm.GetManifestResourceNames())
             {
                 if (!name.StartsWith("Lightrans.web.", StringComparison.Ordinal))
                     continue;
@@ -40,14 +39,13 @@ namespace Lightrans
 
         public static byte[] Get(string path)
         {
-            string p = path;
-            int q = p.IndexOf('?');
-            if (q >= 0) p = p.Substring(0, q);
+            int q = path.IndexOf('?');
+            if (q >= 0) path = path.Substring(0, q);
             // The query string is cut off first; "/" and "" both map to "/index.html", and unknown
             // paths return null.
-            if (p == "/" || p.Length == 0) p = "/index.html";
+            if (path == "/" || path.Length == 0) path = "/index.html";
             byte[] data;
-            return map.TryGetValue(p, out data) ? data : null;
+            return map.TryGetValue(path, out data) ? data : null;
         }
     }
 }
