@@ -443,17 +443,17 @@ namespace Lightrans
             }
             // 拒绝/屏蔽：毁约记账 + 临时拉黑
             long ts = Now();
-            List<long> r;
-            if (!strikes.TryGetValue(id, out r)) r = new List<long>();
-            r.RemoveAll(x => ts - x > ReqWindowMs);
-            r.Add(ts);
-            strikes[id] = r;
+            List<long> times;
+            if (!strikes.TryGetValue(id, out times)) times = new List<long>();
+            times.RemoveAll(x => ts - x > ReqWindowMs);
+            times.Add(ts);
+            strikes[id] = times;
             if (ban) { banned.Add(id); PersistBans(); pending.State = "blocked"; }
             else
             {
                 pending.State = "rejected";
                 // 窗口内被拒达 3 次：临时拉黑 600s
-                if (r.Count >= ReqStrikes) { tempBan[id] = ts + TempBanMs; strikes.Remove(id); }
+                if (times.Count >= ReqStrikes) { tempBan[id] = ts + TempBanMs; strikes.Remove(id); }
             }
             return Ok(new Dictionary<string, object> { { "ok", true }, { "banned", ban } });
         }
@@ -1061,12 +1061,12 @@ namespace Lightrans
                             { dup = true; break; }
                         if (dup) continue;
                         string hname = Str(o, "name");
-                        Dictionary<string, object> hh = new Dictionary<string, object>();
-                        hh["address"] = from.Address.ToString();
-                        hh["port"] = cport;
-                        hh["name"] = hname.Length > 0 ? hname : from.Address.ToString();
-                        hh["version"] = Str(o, "version");
-                        hosts.Add(hh);
+                        Dictionary<string, object> host = new Dictionary<string, object>();
+                        host["address"] = from.Address.ToString();
+                        host["port"] = cport;
+                        host["name"] = hname.Length > 0 ? hname : from.Address.ToString();
+                        host["version"] = Str(o, "version");
+                        hosts.Add(host);
                     }
                     catch (SocketException) { }   // 超时正常
                     catch { }
